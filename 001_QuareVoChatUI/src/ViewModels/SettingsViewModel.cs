@@ -151,9 +151,9 @@ public sealed partial class SettingsViewModel : ObservableObject
         _anthropicKey = secrets.GetApiKey(ProviderKind.Anthropic) ?? string.Empty;
         _openAIKey = secrets.GetApiKey(ProviderKind.OpenAI) ?? string.Empty;
         _deepSeekKey = secrets.GetApiKey(ProviderKind.DeepSeek) ?? string.Empty;
-        _anthropicUseSubscription = current.AnthropicSource == ProviderSource.Cloud;
-        _openAIUseSubscription = current.OpenAISource == ProviderSource.Cloud;
-        _deepSeekUseSubscription = current.DeepSeekSource == ProviderSource.Cloud;
+        _anthropicUseSubscription = current.AnthropicSource == ProviderSource.Subscription;
+        _openAIUseSubscription = current.OpenAISource == ProviderSource.Subscription;
+        _deepSeekUseSubscription = current.DeepSeekSource == ProviderSource.Subscription;
 
         // This handler is removed in Close.
         _cloudAuth.StateChanged += OnCloudStateChanged;
@@ -296,9 +296,9 @@ public sealed partial class SettingsViewModel : ObservableObject
             VoiceName = SelectedVoice,
             ThemeMode = SelectedTheme,
             TextSize = SelectedTextSize,
-            AnthropicSource = AnthropicUseSubscription ? ProviderSource.Cloud : ProviderSource.ApiKey,
-            OpenAISource = OpenAIUseSubscription ? ProviderSource.Cloud : ProviderSource.ApiKey,
-            DeepSeekSource = DeepSeekUseSubscription ? ProviderSource.Cloud : ProviderSource.ApiKey,
+            AnthropicSource = AnthropicUseSubscription ? ProviderSource.Subscription : ProviderSource.OwnKey,
+            OpenAISource = OpenAIUseSubscription ? ProviderSource.Subscription : ProviderSource.OwnKey,
+            DeepSeekSource = DeepSeekUseSubscription ? ProviderSource.Subscription : ProviderSource.OwnKey,
             UseNeuralTts = UseNeuralVoice,
             NeuralVoiceId = SelectedNeuralVoice,
             NeuralVoiceSpeed = NeuralVoiceSpeed,
@@ -654,7 +654,7 @@ public sealed partial class SettingsViewModel : ObservableObject
     private static string LabelForScreen(ScreenshotScreen screen) => screen switch
     {
         ScreenshotScreen.Secondary => ScreenSecondary,
-        ScreenshotScreen.All => ScreenAll,
+        ScreenshotScreen.AllMonitors => ScreenAll,
         _ => ScreenPrimary,
     };
 
@@ -664,7 +664,7 @@ public sealed partial class SettingsViewModel : ObservableObject
     private static ScreenshotScreen ScreenFromLabel(string label) => label switch
     {
         ScreenSecondary => ScreenshotScreen.Secondary,
-        ScreenAll => ScreenshotScreen.All,
+        ScreenAll => ScreenshotScreen.AllMonitors,
         _ => ScreenshotScreen.Primary,
     };
 

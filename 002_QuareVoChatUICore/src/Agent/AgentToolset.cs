@@ -94,14 +94,14 @@ public sealed class AgentToolset : IAgentToolset
         // A guide only looks and talks. Observation tools never mutate; the rest are dropped.
         // Mouse and keyboard generally, not per server: whether mouse_click is there depends on
         // which of two servers answered, so a name list would be wrong the day they differ.
-        if (risk == ToolRisk.Observation && !GuideExcludedMcpTools.Contains(mcpTool.Name))
+        if (risk == ToolRisk.ReadOnly && !GuideExcludedMcpTools.Contains(mcpTool.Name))
           tools.Add(Decorate(mcpTool, risk, confirm: false));
       }
       else
       {
         // Outside Guide mode every non-observation MCP tool asks first; observation tools are
         // still audited but never prompt.
-        tools.Add(Decorate(mcpTool, risk, confirm: risk != ToolRisk.Observation));
+        tools.Add(Decorate(mcpTool, risk, confirm: risk != ToolRisk.ReadOnly));
       }
     }
 
@@ -152,7 +152,7 @@ public sealed class AgentToolset : IAgentToolset
           if (tool is AIFunction wf)
           {
             var risk = WindowsToolPolicy.Classify(wf.Name);
-            tools.Add(Decorate(wf, risk, confirm: risk != ToolRisk.Observation));
+            tools.Add(Decorate(wf, risk, confirm: risk != ToolRisk.ReadOnly));
           }
           else
             tools.Add(tool);

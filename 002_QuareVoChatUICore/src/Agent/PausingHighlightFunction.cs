@@ -99,7 +99,7 @@ public sealed class PausingHighlightFunction : AIFunction
 
         // Blocks until the user answers; the returned action string is placed verbatim into the
         // reply unless it is "do_it".
-        string action = await _surface.ConfirmStepAsync(prompt, canDoIt: true, cancellationToken).ConfigureAwait(false);
+        string action = await _surface.ConfirmStepAsync(prompt, offerDoItForMe: true, cancellationToken).ConfigureAwait(false);
 
         string injected;
         if (string.Equals(action, "do_it", StringComparison.OrdinalIgnoreCase))

@@ -18,3 +18,20 @@ public enum ActivityOutcome
     Ran,
     Failed
 }
+
+/// <summary>One tool run as the activity log shows it, with how to undo it where that is known.</summary>
+public sealed record ActivityEntry(
+    DateTimeOffset Timestamp,
+    string Description,
+    string ToolName,
+    Tools.ToolRisk Risk,
+    ActivityOutcome Outcome,
+    string? UndoInstruction);
+
+/// <summary>The in-memory activity log: hands each entry to its listeners.</summary>
+public sealed class ActivityLog : IActivityLog
+{
+    public event EventHandler<ActivityEntry>? Recorded;
+
+    public void Record(ActivityEntry entry) => Recorded?.Invoke(this, entry);
+}
