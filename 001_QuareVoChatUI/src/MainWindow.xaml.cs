@@ -1,0 +1,37 @@
+using System.Collections.Specialized;
+using System.Windows;
+using System.Windows.Threading;
+using QuareVo.ChatUI.Services;
+using QuareVo.ChatUI.ViewModels;
+
+namespace QuareVo.ChatUI;
+
+/// <summary>The panel: docked at the screen's right edge while it is open.</summary>
+public partial class MainWindow : Window
+{
+    private readonly AppBarManager _appBar;
+    private readonly DispatcherTimer _clock = new() { Interval = TimeSpan.FromSeconds(30) };
+
+    public MainWindow(MainViewModel viewModel)
+    {
+        InitializeComponent();
+        DataContext = viewModel;
+        _appBar = new AppBarManager(this);
+        viewModel.Messages.CollectionChanged += (_, e) =>
+        {
+            if (e.Action == NotifyCollectionChangedAction.Add) Scroller.ScrollToEnd();
+        };
+        _clock.Tick += (_, _) => viewModel.RefreshTimes();
+        _clock.Start();
+        SourceInitialized += (_, _) =>
+        {
+            _appBar.Initialize();
+            _appBar.Apply(DockMode.Right);
+        };
+        Closed += (_, _) =>
+        {
+            _clock.Stop();
+            _appBar.Apply(DockMode.Off);
+        };
+    }
+}
