@@ -1,7 +1,8 @@
 // STAND-IN: the real sign-in (a browser round trip to the subscription provider's identity service) is
 // not rebuilt. Signing in here asks nobody: it makes a fresh random access token for the local user,
 // keeps it through ICloudTokenStore and raises StateChanged; signing out clears it. The token carries no
-// rights of its own: the gateway stand-in (stubs/ProviderStub) treats every caller as unpaid.
+// rights of its own: the gateway stand-in (stubs/ProviderStub) treats every caller as unpaid unless a
+// test sets that token's account.
 using System.Security.Cryptography;
 using QuareVo.ChatUI.Core.Cloud;
 
