@@ -71,7 +71,7 @@ public partial class App : Application
         uiScale.Apply(settings.Current.TextSize);
 
         var main = new MainViewModel(conversation, router, settings, history, _speech, confirmer, activity);
-        var window = new MainWindow(main);
+        var window = new MainWindow(main, guidance);
         main.SettingsRequested += (_, _) => new SettingsWindow(new SettingsViewModel(
             settings, secrets, _speech, _mcp, theme, uiScale, auth, cloudOptions, _account, _ttsModels, _speech, espeak, main))
         { Owner = window }.ShowDialog();

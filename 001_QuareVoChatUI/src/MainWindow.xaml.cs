@@ -6,16 +6,20 @@ using QuareVo.ChatUI.ViewModels;
 
 namespace QuareVo.ChatUI;
 
-/// <summary>The panel: docked at the screen's right edge while it is open.</summary>
+/// <summary>
+/// The panel: docked at the screen's right edge while it is open. Each time it takes focus it tells the guidance
+/// surface which window the user was working in.
+/// </summary>
 public partial class MainWindow : Window
 {
     private readonly AppBarManager _appBar;
     private readonly DispatcherTimer _clock = new() { Interval = TimeSpan.FromSeconds(30) };
 
-    public MainWindow(MainViewModel viewModel)
+    public MainWindow(MainViewModel viewModel, GuidanceSurface guidance)
     {
         InitializeComponent();
         DataContext = viewModel;
+        Activated += (_, _) => guidance.CaptureActiveWindow();
         _appBar = new AppBarManager(this);
         viewModel.Messages.CollectionChanged += (_, e) =>
         {
