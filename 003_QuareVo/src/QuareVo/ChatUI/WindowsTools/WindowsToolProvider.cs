@@ -7,6 +7,7 @@ using QuareVo.ChatUI.Core.Tools;
 
 // Provides Windows native tools directly from the local WindowsMCP.Net copy.
 using Interface;
+using WindowsMCP.Net.Interface;
 using QuareVo.ChatUI.WindowsTools.Tools;
 
 namespace QuareVo.ChatUI.WindowsTools;
