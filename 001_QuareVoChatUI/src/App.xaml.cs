@@ -86,7 +86,8 @@ public partial class App : Application
         _speech?.Dispose();
         _account?.Dispose();
         _ttsModels?.Dispose();
-        _mcp?.DisposeAsync().AsTask().GetAwaiter().GetResult();
+        // Off the UI thread, so the MCP sessions can close without waiting on it.
+        if (_mcp is { } mcp) Task.Run(() => mcp.DisposeAsync().AsTask()).GetAwaiter().GetResult();
         base.OnExit(e);
     }
 }

@@ -6,13 +6,13 @@ namespace KokoroSharp
 {
     public sealed class KokoroTTS : IDisposable
     {
-        private KokoroTTS(string modelPath) => ModelPath = modelPath;
-
-        public string ModelPath { get; }
+        private KokoroTTS()
+        {
+        }
 
         /// <summary>Opens the model file at <paramref name="modelPath"/>; it must exist.</summary>
         public static KokoroTTS LoadModel(string modelPath) =>
-            File.Exists(modelPath) ? new KokoroTTS(modelPath) : throw new FileNotFoundException("Kokoro model not found.", modelPath);
+            File.Exists(modelPath) ? new KokoroTTS() : throw new FileNotFoundException("Kokoro model not found.", modelPath);
 
         /// <summary>Would speak <paramref name="text"/> with the preset voice at the given speed.</summary>
         public void Speak(string text, string voice, float speed) =>
