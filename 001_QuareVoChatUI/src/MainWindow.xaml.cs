@@ -32,7 +32,7 @@ public partial class MainWindow : Window
             _appBar.Initialize();
             _appBar.Apply(DockMode.Right);
         };
-        Closed += (_, _) =>
+        Closing += (_, _) =>
         {
             _clock.Stop();
             _appBar.Apply(DockMode.Off);

@@ -58,7 +58,7 @@ public sealed partial class HistoryViewModel : ObservableObject
         Sessions.Clear();
         foreach (HistorySessionViewModel match in matches)
             Sessions.Add(match);
-        IsEmpty = Sessions.Count == 0;
+        IsEmpty = _all.Count == 0;
     }
 
     [RelayCommand]

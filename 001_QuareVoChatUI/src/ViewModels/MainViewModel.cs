@@ -193,8 +193,8 @@ public sealed partial class MainViewModel : ObservableObject
     {
         if (IsBusy || Messages.LastOrDefault(m => m.Role == ChatRoleKind.Assistant) != reply) return Task.CompletedTask;
         _conversation.RemoveLastExchange();
-        var lastUser = Messages.Last(m => m.Role == ChatRoleKind.User);
-        while (Messages.Count > Messages.IndexOf(lastUser)) Messages.RemoveAt(Messages.Count - 1);
+        var lastUser = Messages.IndexOf(Messages.Last(m => m.Role == ChatRoleKind.User));
+        while (Messages.Count > lastUser) Messages.RemoveAt(Messages.Count - 1);
         return SendPromptAsync(prompt);
     }
 
