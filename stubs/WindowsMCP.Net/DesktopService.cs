@@ -1,8 +1,8 @@
 // REPLACEMENT (working): the parts of WindowsMCP.Net's desktop service that start processes or fetch
 // pages. launch_app and open_browser start real processes through the shell, run_powershell runs
 // PowerShell (pwsh off Windows) and captures its output, scrape_url fetches the page and converts it
-// to markdown with ReverseMarkdown. The pointer, keyboard, window and clipboard members are a stand-in:
-// see DesktopService.StandIn.cs.
+// to markdown with ReverseMarkdown. The pointer, keyboard, window and clipboard members are in
+// DesktopService.StandIn.cs (working on Windows).
 using System.Diagnostics;
 using ReverseMarkdown;
 

@@ -1,7 +1,7 @@
 // REPLACEMENT: WindowsMCP.Net's desktop tool classes. Each forwards to IDesktopService and turns a
 // failure into one readable line; wait pauses for real. What the service behind them does is said in
 // DesktopService.cs (working: launch, browser, scrape, PowerShell) and DesktopService.StandIn.cs
-// (stand-in: mouse, keyboard, windows, clipboard).
+// (working on Windows: mouse, keyboard, windows, clipboard).
 using System.ComponentModel;
 using Interface;
 using Microsoft.Extensions.Logging;

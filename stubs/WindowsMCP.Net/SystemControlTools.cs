@@ -1,5 +1,6 @@
 // REPLACEMENT: WindowsMCP.Net's system-control tool classes. Each forwards to ISystemControlService and
-// turns a failure into one readable line. The service behind them, SystemControlService, is a stand-in.
+// turns a failure into one readable line. The service behind them, SystemControlService, does the real
+// work on Windows.
 using System.ComponentModel;
 using Interface;
 using Microsoft.Extensions.Logging;
