@@ -1,5 +1,7 @@
+using System.Reflection;
 using System.Text;
 using System.Text.Json;
+using Microsoft.Extensions.AI;
 using QuareVo.ChatUI.Core.Agent;
 using QuareVo.ChatUI.Core.Configuration;
 using QuareVo.ChatUI.Core.Diagnostics;
@@ -16,8 +18,14 @@ public class ChatTests : IAsyncLifetime
     private readonly string _auditFile = Path.Combine(Path.GetTempPath(), "quarevo-audit-" + Guid.NewGuid().ToString("N") + ".log");
     private readonly List<ActivityEntry> _activity = [];
     private readonly IUserMemoryStore _memory = new GuardedMemoryStore(new SqliteUserMemoryStore(), new SensitiveDataDetector());
+    private readonly JsonFileSettingsService _settings = new();
+    private AgentToolset _toolset = null!;
 
-    public async Task InitializeAsync() => _stub = await ProviderStubServer.StartAsync();
+    public async Task InitializeAsync()
+    {
+        _settings.Save(new AppSettings());
+        _stub = await ProviderStubServer.StartAsync();
+    }
 
     public async Task DisposeAsync() => await _stub.DisposeAsync();
 
@@ -34,9 +42,10 @@ public class ChatTests : IAsyncLifetime
     {
         var activity = new ActivityLog();
         activity.Recorded += (_, e) => _activity.Add(e);
-        var toolset = new AgentToolset(new McpClientManager([]), new Confirmer(approve), memory: _memory,
-            audit: new FileAuditLog(_auditFile), recall: recall, activity: activity);
-        return new AgentConversation(new ChatClientFactory(new EnvironmentSecretStore()), toolset, _memory)
+        var guidance = DispatchProxy.Create<IGuidanceSurface, Unused>();
+        _toolset = new AgentToolset(new McpClientManager([]), new Confirmer(approve), guidance, _memory, new Capture(), new FileAuditLog(_auditFile),
+            _settings, new SensitiveDataDetector(), windowsTools: TestSetup.WindowsTools(_settings), recall: recall, activity: activity);
+        return new AgentConversation(new ChatClientFactory(new EnvironmentSecretStore()), _toolset, _memory, _settings, guidance)
         {
             Mode = mode,
             Provider = new ProviderConfig { Kind = kind, Model = "stand-in-model", BaseUrl = _stub.BaseUrl, ApiKey = kind == ProviderKind.LmStudio ? null : "test-key" },
@@ -152,6 +161,55 @@ public class ChatTests : IAsyncLifetime
         Assert.Equal(["stand-in-model"], models.RootElement.GetProperty("data").EnumerateArray().Select(m => m.GetProperty("id").GetString()));
     }
 
+    [Fact]
+    public async Task ModeAndSettingsDecideTheToolsAndFactsOffered()
+    {
+        await _memory.AddFactAsync("Lives in Lyon", "profile");
+        _settings.Current.FileSystemToolsEnabled = true;
+        var conversation = Conversation(ProviderKind.OpenAI, AgentMode.Chat);
+        async Task<IEnumerable<string>> Offered(AgentMode mode) => (await _toolset.GetToolsAsync(mode)).Select(t => t.Name);
+        string[] agentOnly = ["remember_fact", "capture_window", "read_file"];
+
+        var guide = await Offered(AgentMode.Guide);
+        Assert.Contains("highlight_element", guide);
+        Assert.DoesNotContain("read_screen_ocr", guide);
+        Assert.Empty(agentOnly.Intersect(guide));
+        Assert.Equal(agentOnly, agentOnly.Intersect(await Offered(AgentMode.Act)));
+
+        _settings.Current.OcrEnabled = true;
+        Assert.Contains("read_screen_ocr", await Offered(AgentMode.Guide));
+
+        _settings.Current.MemoryEnabled = false;
+        Assert.DoesNotContain("remember_fact", await Offered(AgentMode.Act));
+        await ReplyAsync(conversation, "Where do I live?");
+        Assert.DoesNotContain("Lives in Lyon", _stub.Requests[^1].Body.GetRawText());
+    }
+
+    [Fact]
+    public async Task LastThirtyMessagesAndOnlyTheNewestImageAreSentToTheCurrentProvider()
+    {
+        var conversation = Conversation(ProviderKind.OpenAI, AgentMode.Act);
+        conversation.LoadHistory(Enumerable.Range(0, 40).Select(i => (i % 2 == 0, $"turn {i}")));
+
+        await ReplyAsync(conversation, "Hello");
+        // What was sent after the instructions.
+        var sent = _stub.Requests[0].Body.GetProperty("messages").EnumerateArray().Skip(1).Select(m => m.GetProperty("content").GetString()).ToList();
+        Assert.Equal((29, "turn 12"), (sent.Count, sent[0]));
+
+        conversation.Provider = conversation.Provider with { Kind = ProviderKind.Anthropic };
+        await ReplyAsync(conversation, """call capture_window {"windowTitle":"first1"}""");
+        await ReplyAsync(conversation, """call capture_window {"windowTitle":"second"}""");
+        await ReplyAsync(conversation, "Thanks");
+
+        Assert.Equal("/v1/messages", _stub.Requests[1].Path);
+        var last = _stub.Requests[^1].Body.GetRawText();
+        Assert.Contains("earlier screenshot omitted", last);
+        Assert.DoesNotContain(Convert.ToBase64String("first1"u8), last);
+        Assert.Contains(Convert.ToBase64String("second"u8), last);
+        var kept = conversation.History.SelectMany(m => m.Contents).OfType<FunctionResultContent>().SelectMany(r => (IEnumerable<AIContent>)r.Result!);
+        Assert.Equal(["first1", "second"], kept.OfType<DataContent>().Select(d => Encoding.UTF8.GetString(d.Data.Span)));
+    }
+
     private sealed class Confirmer(bool approve) : IActionConfirmer
     {
         public bool AutoApprove { get; set; }
@@ -166,5 +224,18 @@ public class ChatTests : IAsyncLifetime
         public bool IsRecallAvailable() => true;
 
         public Task<string> OpenRecallAsync(CancellationToken cancellationToken = default) => Task.FromResult($"Opened Recall ({++Opened}).");
+    }
+
+    /// <summary>Stands in for an interface the app fills with a WPF class, where the test never calls it.</summary>
+    private class Unused : DispatchProxy
+    {
+        protected override object? Invoke(MethodInfo? targetMethod, object?[]? args) => throw new NotSupportedException(targetMethod?.Name);
+    }
+
+    /// <summary>Captures a "window" whose PNG bytes are its title, so each capture is told apart.</summary>
+    private sealed class Capture : IWindowCapture
+    {
+        public Task<WindowCaptureResult> CaptureAsync(string? windowTitle, string? processName, CancellationToken cancellationToken = default) =>
+            Task.FromResult(new WindowCaptureResult(true, Encoding.UTF8.GetBytes(windowTitle!), "", windowTitle, 1, 1));
     }
 }

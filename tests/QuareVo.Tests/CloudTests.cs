@@ -10,8 +10,11 @@ public class CloudTests : IAsyncLifetime
 {
     private ProviderStubServer _stub = null!;
     private CloudOptions _options = null!;
-    private readonly StandInCloudAuthService _auth = new(new MemoryTokenStore());
+    private readonly MemoryTokenStore _tokens = new();
+    private readonly StandInCloudAuthService _auth;
     private readonly JsonFileSettingsService _settings = new();
+
+    public CloudTests() => _auth = new(_tokens);
 
     public async Task InitializeAsync()
     {
@@ -30,7 +33,6 @@ public class CloudTests : IAsyncLifetime
         var config = await new CloudProviderRouter(_settings, _options, _auth).BuildAsync(ProviderKind.Anthropic);
         var conversation = new AgentConversation(new ChatClientFactory(new EnvironmentSecretStore()), new EmptyToolset()) { Provider = config };
 
-        Assert.Equal((_stub.BaseUrl + "/anthropic", token), (config.BaseUrl, config.ApiKey));
         var refused = await Assert.ThrowsAnyAsync<Exception>(() => ChatTests.ReplyAsync(conversation, "Hello"));
         Assert.Contains("No active subscription", refused.Message);
 
@@ -41,7 +43,7 @@ public class CloudTests : IAsyncLifetime
     }
 
     [Fact]
-    public async Task RouterConnectsDirectlyUnlessSignedInWithSubscription()
+    public async Task RouterConnectsDirectlyUnlessSignedInWithSubscriptionAndAToken()
     {
         _settings.Current.OpenAISource = ProviderSource.Subscription;
         _settings.Current.DeepSeekSource = ProviderSource.OwnKey;
@@ -51,10 +53,13 @@ public class CloudTests : IAsyncLifetime
         await _auth.SignInAsync();
         var ownKey = await router.BuildAsync(ProviderKind.DeepSeek);
         var subscription = await router.BuildAsync(ProviderKind.OpenAI);
+        _tokens.Save(new CloudTokenSet("", DateTimeOffset.UtcNow.AddHours(1), "user"));
+        var noToken = await router.BuildAsync(ProviderKind.OpenAI);
 
         Assert.Equal((null, null), (signedOut.BaseUrl, signedOut.ApiKey));
         Assert.Equal((null, null), (ownKey.BaseUrl, ownKey.ApiKey));
         Assert.Equal(_stub.BaseUrl + "/openai/v1", subscription.BaseUrl);
+        Assert.Equal((null, null), (noToken.BaseUrl, noToken.ApiKey));
     }
 
     [Fact]

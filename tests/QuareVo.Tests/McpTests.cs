@@ -91,6 +91,18 @@ public class McpTests
         Assert.Empty(mcp.Errors);
     }
 
+    [Fact]
+    public async Task DisabledServerIsNotStartedAndOffersNoTools()
+    {
+        var off = Stdio();
+        off.Enabled = false;
+        var (_, mcp) = FromSettings(off);
+        await using var _ = mcp;
+
+        Assert.Empty(await mcp.GetToolsAsync());
+        Assert.Empty(mcp.Errors);
+    }
+
     private sealed class CountingConfirmer : IActionConfirmer
     {
         public int Asked { get; private set; }

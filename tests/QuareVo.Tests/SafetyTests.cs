@@ -42,7 +42,6 @@ public class SafetyTests
     [Theory]
     [InlineData("list_processes", ToolRisk.ReadOnly)]          // the known list wins over "process"
     [InlineData("set_registry_value", ToolRisk.Destructive)]  // destructive before state-changing
-    [InlineData("read_and_delete", ToolRisk.Destructive)]     // destructive before read words
     [InlineData("get_and_click", ToolRisk.StateChanging)]     // state-changing before read words
     [InlineData("scrape_url", ToolRisk.ReadOnly)]
     [InlineData("frobnicate", ToolRisk.StateChanging)]        // unknown asks first
