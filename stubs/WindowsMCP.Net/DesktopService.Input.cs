@@ -1,4 +1,4 @@
-// REPLACEMENT (working on Windows; the file keeps its first name): WindowsMCP.Net's pointer, keyboard,
+// REPLACEMENT (working on Windows): WindowsMCP.Net's pointer, keyboard,
 // window and clipboard members. The mouse and keys go through user32 SetCursorPos and SendInput, windows
 // are found by title through EnumWindows and moved, restored and raised through user32, and the clipboard
 // is TextCopy's. Off Windows, or where Windows refuses the call, the member throws, so the tool answers

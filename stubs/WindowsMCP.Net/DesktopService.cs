@@ -2,7 +2,7 @@
 // pages. launch_app and open_browser start real processes through the shell, run_powershell runs
 // PowerShell (pwsh off Windows) and captures its output, scrape_url fetches the page and converts it
 // to markdown with ReverseMarkdown. The pointer, keyboard, window and clipboard members are in
-// DesktopService.StandIn.cs (working on Windows).
+// DesktopService.Input.cs (working on Windows).
 using System.Diagnostics;
 using ReverseMarkdown;
 

@@ -1,6 +1,6 @@
 // REPLACEMENT: WindowsMCP.Net's desktop tool classes. Each forwards to IDesktopService and turns a
 // failure into one readable line; wait pauses for real. What the service behind them does is said in
-// DesktopService.cs (working: launch, browser, scrape, PowerShell) and DesktopService.StandIn.cs
+// DesktopService.cs (working: launch, browser, scrape, PowerShell) and DesktopService.Input.cs
 // (working on Windows: mouse, keyboard, windows, clipboard).
 using System.ComponentModel;
 using Interface;
