@@ -86,7 +86,11 @@ public class McpTests
 
         settings.Save(new AppSettings { McpServers = [Stdio("only")] });
         await mcp.ReconfigureAsync(settings.Current.ToMcpServerConfigs());
+        // Reconfiguring while that server is still connecting waits for the fetch, then releases its session.
+        var connecting = mcp.GetToolsAsync();
+        await mcp.ReconfigureAsync(settings.Current.ToMcpServerConfigs());
 
+        Assert.Contains(await connecting, t => t.Name == "get-sum");
         Assert.Contains(await mcp.GetToolsAsync(), t => t.Name == "get-sum");
         Assert.Empty(mcp.Errors);
     }

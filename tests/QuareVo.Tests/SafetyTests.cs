@@ -37,6 +37,8 @@ public class SafetyTests
         var redacted = new SensitiveDataDetector().Redact("Card 4111 1111 1111 1111, call 0044 2071 8384 95, or token sk-abcdefghijklmnopqrstu");
 
         Assert.Equal("Card [redacted], call 0044 2071 8384 95, or token [redacted]", redacted);
+        Assert.Equal("Use [redacted];Database=app and [redacted] then",
+            new SensitiveDataDetector().Redact("Use Server=db;Password=hunter2;Database=app and -----BEGIN PRIVATE KEY-----\nMIIEvQIBADAN\n-----END PRIVATE KEY----- then"));
     }
 
     [Theory]

@@ -49,7 +49,7 @@ public sealed class DpapiSecretStore : ISecretStore
             }
             else _cache = new();
         }
-        catch { _cache = new(); }
+        catch { return new(); }
         return _cache;
     }
 

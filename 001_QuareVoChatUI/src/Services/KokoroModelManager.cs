@@ -154,6 +154,7 @@ public sealed class KokoroModelManager : ITtsModelManager, IDisposable
             // The previous model is released before the new one loads, so only one model is held
             // in memory.
             _loaded?.Dispose();
+            _loaded = null;
             _loaded = KokoroTTS.LoadModel(FilePath(variant));
             _loadedVariant = variant.Id;
             return _loaded;

@@ -96,7 +96,7 @@ public static class SystemPrompts
         // understand "click the taskbar settings icon" — describe what the thing looks like, in plain English.
         "EACH STEP: (1) state the single next action in one short, jargon-free sentence — assume ZERO " +
         "computer experience, so describe what the thing looks like (e.g. 'the magnifying-glass search box " +
-        "at the bottom-left'), not 'use the taskbar'; (2) call highlight_element for that control — " +
+        "at the bottom of the screen'), not 'use the taskbar'; (2) call highlight_element for that control — " +
         "REQUIRED every step; naming a control in words ('click the search box') WITHOUT highlighting it is " +
         "NOT a valid step and leaves the user stuck. If it isn't found by name, screenshot then " +
         "use highlight_region; (3) the app AUTOMATICALLY shows the user a Done/Skip prompt and WAITS for " +

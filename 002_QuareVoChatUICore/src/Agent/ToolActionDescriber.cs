@@ -108,9 +108,11 @@ internal static class ToolActionDescriber
     public static string? UndoInstructionFor(string toolName, AIFunctionArguments arguments)
     {
         var name = toolName.ToLowerInvariant();
-        // Uses the same launch test as Describe, so only calls that Describe labels "Open …" get
-        // an undo hint; every other tool returns null.
-        if (Has(name, "launch") || (Has(name, "app", "start") && !Has(name, "click")))
+        // Uses the same launch test as Describe, and Describe's own label where an earlier verb
+        // wins, so only calls that Describe labels "Open …" get an undo hint; every other tool
+        // returns null.
+        if ((Has(name, "launch") || (Has(name, "app", "start") && !Has(name, "click")))
+            && Describe(toolName, arguments).StartsWith("Open", StringComparison.Ordinal))
         {
             // Key order differs from Describe: "query" is tried before "path" here.
             var app = Lookup(Flatten(arguments), "name", "app", "appname", "application", "query", "path");

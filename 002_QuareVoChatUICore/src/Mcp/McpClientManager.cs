@@ -139,6 +139,21 @@ public sealed class McpClientManager : IAsyncDisposable
             connection.Error = $"Could not connect to MCP server '{connection.Config.Name}' ({target}): {ex.Message}";
             _logger?.LogError(ex, "Failed to connect to MCP server '{Name}'.", connection.Config.Name);
 
+            // A client whose tool listing failed is released here, so the retry doesn't leak its
+            // session or subprocess.
+            if (connection.Client is not null)
+            {
+                try
+                {
+                    await connection.Client.DisposeAsync();
+                }
+                catch (Exception disposeEx)
+                {
+                    _logger?.LogWarning(disposeEx, "Error disposing MCP client '{Name}'.", connection.Config.Name);
+                }
+                connection.Client = null;
+            }
+
             // Returning an empty list keeps one broken server from failing GetToolsAsync for all
             // the others.
             return Array.Empty<ModelContextProtocol.Client.McpClientTool>();
@@ -238,6 +253,9 @@ public sealed class McpClientManager : IAsyncDisposable
     {
         foreach (var connection in connections)
         {
+            // Waits out a fetch still connecting to this server, so its client is disposed here and
+            // its Release comes before the gate is disposed.
+            await connection.Gate.WaitAsync();
             if (connection.Client is not null)
             {
                 try

@@ -19,14 +19,14 @@ public sealed class SensitiveDataDetector : ISensitiveDataDetector
     private static readonly (Regex Pattern, string Label)[] Patterns =
     {
         // Key material / credential containers
-        (new Regex(@"-----BEGIN [A-Z ]*PRIVATE KEY-----", RegexOptions.IgnoreCase), "a private key"),
+        (new Regex(@"-----BEGIN [A-Z ]*PRIVATE KEY-----[\s\S]*?(?:-----END [A-Z ]*PRIVATE KEY-----|$)", RegexOptions.IgnoreCase), "a private key"),
         (new Regex(@"\bsk-[A-Za-z0-9_\-]{16,}",                              RegexOptions.None),    "an API key"),
         (new Regex(@"\bAKIA[0-9A-Z]{16}\b",                                  RegexOptions.None),    "an AWS access key"),
         (new Regex(@"\bgh[pousr]_[A-Za-z0-9]{20,}\b",                        RegexOptions.None),    "a GitHub token"),
         (new Regex(@"\bxox[baprs]-[A-Za-z0-9\-]{10,}",                       RegexOptions.None),    "a Slack token"),
         (new Regex(@"\bAIza[0-9A-Za-z_\-]{20,}\b",                           RegexOptions.None),    "a Google API key"),
         (new Regex(@"\beyJ[A-Za-z0-9_\-]+\.[A-Za-z0-9_\-]+\.[A-Za-z0-9_\-]+", RegexOptions.None),   "a JWT/bearer token"),
-        (new Regex(@"(?i)\b(Server|Data Source)\s*=.*?(Password|Pwd)\s*=",  RegexOptions.IgnoreCase), "a connection string with a password"),
+        (new Regex(@"(?i)\b(Server|Data Source)\s*=.*?(Password|Pwd)\s*=[^;""\r\n]*",  RegexOptions.IgnoreCase), "a connection string with a password"),
 
         // Phrases that mark the *content* as a secret, e.g. "password: hunter2"
         (new Regex(@"(?i)\b(password|passwd|pwd|secret|api[\s_\-]?key|access[\s_\-]?token|auth[\s_\-]?token|client[\s_\-]?secret|passphrase|pin|cvv)\b\s*(?:[:=]|is)\s*\S{3,}", RegexOptions.IgnoreCase), "a password or secret"),

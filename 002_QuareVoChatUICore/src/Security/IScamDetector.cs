@@ -5,6 +5,6 @@ namespace QuareVo.ChatUI.Core.Security;
 /// </summary>
 public interface IScamDetector
 {
-    /// <summary>Inspects <paramref name="screenText"/>; empty indicator set if none found.</summary>
-    ScamWarning Inspect(string screenText);
+    /// <summary>Inspects <paramref name="screenText"/>; null if no indicator is found.</summary>
+    ScamWarning? Inspect(string? screenText);
 }

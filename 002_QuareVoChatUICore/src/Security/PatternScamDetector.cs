@@ -55,8 +55,8 @@ public sealed class PatternScamDetector : IScamDetector
 
     private static readonly (string hit, string reason)[] Credential =
     [
-        ("enter your password", "a request to enter your password"),
         ("re-enter your password", "a request to re-enter your password"),
+        ("enter your password", "a request to enter your password"),
         ("verify your password", "a request to verify your password"),
         ("confirm your password", "a request to confirm your password"),
         ("verify your identity", "a request to verify your identity"),

@@ -39,7 +39,7 @@ public sealed class SystemManagementTools(ILogger<SystemManagementTools> logger)
         try
         {
             var psi = new ProcessStartInfo(path, arguments) { UseShellExecute = true };
-            var p = Process.Start(psi);
+            using var p = Process.Start(psi);
             return Task.FromResult($"Started '{path}'" + (p is null ? "." : $" (PID {p.Id})."));
         }
         catch (Exception ex) { return Task.FromResult(Fail("start process", ex)); }
@@ -84,7 +84,7 @@ public sealed class SystemManagementTools(ILogger<SystemManagementTools> logger)
                 .Where(s => string.IsNullOrWhiteSpace(filter) ||
                             s.ServiceName.Contains(filter, StringComparison.OrdinalIgnoreCase) ||
                             s.DisplayName.Contains(filter, StringComparison.OrdinalIgnoreCase))
-                .Select(s => { try { return new { name = s.ServiceName, display = s.DisplayName, status = s.Status.ToString() }; } catch { return null; } })
+                .Select(s => { try { return new { name = s.ServiceName, display = s.DisplayName, status = s.Status.ToString() }; } catch { return null; } finally { s.Dispose(); } })
                 .Where(x => x is not null)
                 .OrderBy(x => x!.display)
                 .Take(300)
