@@ -74,7 +74,7 @@ public sealed class AgentConversation
         // Tools are fetched for the current Mode on every send, so a mode change applies to the
         // next message.
         var tools = (await _toolset.GetToolsAsync(Mode, cancellationToken))
-            .Select(t => t is AIFunction f ? (AITool)new SanitizedAIFunction(f) : t)
+            .Select(t => t is AIFunction f ? new SanitizedAIFunction(f) : t)
             .ToList();
         var options = new ChatOptions { ModelId = Provider.Model };
         options.Instructions = await BuildInstructionsAsync(cancellationToken);

@@ -227,7 +227,7 @@ public sealed class AgentToolset : IAgentToolset
   {
     if (_audit is null) return tools;
     // Non-function tools cannot be wrapped and pass through unaudited.
-    return tools.Select(t => t is AIFunction f ? (AITool)new AuditingFunction(f, _audit, _redactor) : t).ToList();
+    return tools.Select(t => t is AIFunction f ? new AuditingFunction(f, _audit, _redactor) : t).ToList();
   }
 }
 

@@ -22,9 +22,9 @@ internal sealed class SanitizedAIFunction : AIFunction
         _schema = SanitizeSchema(_inner.JsonSchema);
     }
 
-    public override string Name => ((AITool)_inner).Name;
+    public override string Name => _inner.Name;
 
-    public override string Description => ((AITool)_inner).Description ?? string.Empty;
+    public override string Description => _inner.Description ?? string.Empty;
 
     public override JsonElement JsonSchema => _schema;
 
@@ -42,7 +42,7 @@ internal sealed class SanitizedAIFunction : AIFunction
         // Rewrites the schema into a fresh buffer and parses it back, because a JsonElement cannot
         // be edited in place.
         var buffer = new ArrayBufferWriter<byte>();
-        using var writer = new Utf8JsonWriter((IBufferWriter<byte>)buffer);
+        using var writer = new Utf8JsonWriter(buffer);
         WriteElement(writer, schema);
         writer.Flush();
         using JsonDocument jsonDocument = JsonDocument.Parse(buffer.WrittenMemory);
