@@ -1,6 +1,6 @@
 namespace QuareVo.ChatUI.Core.Configuration;
 
-// HLD-12 §7: FluentDark-styled, user-pickable. System = follow the Windows app theme (Light/Dark);
+// FluentDark-styled, user-pickable. System = follow the Windows app theme (Light/Dark);
 // Light/Dark = hard override; HighContrast = the WCAG-AAA pair regardless of the Windows setting.
 public enum AppTheme
 {
