@@ -39,7 +39,7 @@ namespace QuareVo.ChatUI.Core.Agent;
 /// <para>
 /// The wrapper detects "this was a highlight" by string-matching the inner result. The <c>highlight</c> tool
 /// always returns text containing "Highlighted" on success (see
-/// <see cref="HighlightTool.HighlightAsync"/>) and that exact substring is stable; a dispatcher-side error message
+/// <see cref="IGuidanceSurface.HighlightElementAsync"/>) and that exact substring is stable; a dispatcher-side error message
 /// also doesn't include "Highlighted", so failures fall through to the un-pause branch automatically and never
 /// strand the banner.
 ///

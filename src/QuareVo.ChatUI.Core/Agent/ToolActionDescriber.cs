@@ -7,7 +7,7 @@ namespace QuareVo.ChatUI.Core.Agent;
 /// <summary>
 /// Turns a raw tool call (a name like <c>send_outlook_email</c> plus its JSON-ish arguments) into a short,
 /// readable sentence for the confirmation prompt — e.g. “Type “hello””, “Open Notepad”, “Click Save”,
-/// “Run a command”, rather than a method signature with an opaque argument dict. Used by <see cref="ActionConfirmer"/>
+/// “Run a command”, rather than a method signature with an opaque argument dict. Used by <see cref="ConfirmingFunction"/>
 /// for both the Approve dialog and the persistent action-log entry.
 ///
 /// <para>The returned text is <b>display only</b>: the caller still gets the exact tool name and arguments (shown on

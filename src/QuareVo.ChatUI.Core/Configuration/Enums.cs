@@ -1,6 +1,6 @@
 namespace QuareVo.ChatUI.Core.Configuration;
 
-/// <summary>UI text-size tiers; each maps to a bundle of font sizes via <c>FontScale.For</c>.</summary>
+/// <summary>UI text-size tiers; each maps to a font scale factor via <see cref="UiTextSizeExtensions.Scale"/>.</summary>
 public enum UiTextSize
 {
     Normal,

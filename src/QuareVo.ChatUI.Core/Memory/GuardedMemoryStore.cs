@@ -8,7 +8,7 @@ namespace QuareVo.ChatUI.Core.Memory;
 /// <summary>
 /// A <see cref="IUserMemoryStore"/> decorator that refuses to persist facts that
 /// look like credentials or card data. This is the second line of defence behind
-/// the model's own instructions (see <c>SystemPrompt.Default</c>), so a prompt
+/// the model's own instructions (see <c>SystemPrompts</c>), so a prompt
 /// injection or model error still can't write secrets to disk.
 ///
 /// <para>Only <see cref="AddFactAsync"/> is filtered — recalling data that already

@@ -10,7 +10,7 @@ namespace QuareVo.ChatUI.Core.Memory;
 /// <summary>
 /// Builds the AI tools ("function calls") that let the model query and write to
 /// local memory. The model decides when to call them based on the conversation —
-/// see <c>SystemPrompt.Default</c> for the instructions that tell it *when* to
+/// see <c>SystemPrompts</c> for the instructions that tell it *when* to
 /// remember and *what never* to store.
 /// </summary>
 public static class MemoryToolFactory

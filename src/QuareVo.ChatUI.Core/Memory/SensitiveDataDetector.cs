@@ -6,7 +6,7 @@ namespace QuareVo.ChatUI.Core.Memory;
 /// <summary>
 /// Heuristic detector for credentials and payment data that should never be
 /// written to long-term memory. It is the deterministic backstop behind the
-/// prompt-level rule in <c>SystemPrompt.Default</c> — a model or prompt injection
+/// prompt-level rule in <c>SystemPrompts</c> — a model or prompt injection
 /// can be talked into ignoring an instruction, but it can't talk a regex out of
 /// rejecting a `password: …` fact.
 ///

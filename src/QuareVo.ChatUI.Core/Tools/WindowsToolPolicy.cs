@@ -2,7 +2,7 @@ namespace QuareVo.ChatUI.Core.Tools;
 
 /// <summary>
 /// Classifies Windows-MCP tools by side effect so they can be mirrored into the
-/// same <see cref="IChatOrchestrator"/> approval workflow as shell/filesystem tools.
+/// same <see cref="Agent.IActionConfirmer"/> approval workflow as shell/filesystem tools.
 /// </summary>
 public static class WindowsToolPolicy
 {
