@@ -165,14 +165,14 @@ public sealed class WindowsOcrService : IOcrService
             }
 
             var maxDimension = (int)OcrEngine.MaxImageDimension;
-            double upScale = 1;
+            double downScale = 1;
             Bitmap ocrBitmap = bitmap;
             if (Math.Max(width, height) > maxDimension && maxDimension > 0)
             {
                 // Both sides shrink by the same factor, which keeps the aspect ratio. The longer
                 // side lands on the limit, and Math.Max keeps each side at least 1 pixel.
-                upScale = maxDimension / (double)Math.Max(width, height);
-                ocrBitmap = new Bitmap(bitmap, Math.Max(1, (int)(width * upScale)), Math.Max(1, (int)(height * upScale)));
+                downScale = maxDimension / (double)Math.Max(width, height);
+                ocrBitmap = new Bitmap(bitmap, Math.Max(1, (int)(width * downScale)), Math.Max(1, (int)(height * downScale)));
             }
 
             try
@@ -185,8 +185,8 @@ public sealed class WindowsOcrService : IOcrService
                 var result = await engine.RecognizeAsync(normalizedBitmap);
                 // The second value is the inverse of the shrink factor, so multiplying OCR
                 // coordinates by it maps them back to captured pixels. If the limit were 2000 and
-                // the capture 4000 wide, upScale is 0.5 and 2 is returned.
-                return (result, upScale > 0 ? 1 / upScale : 1);
+                // the capture 4000 wide, downScale is 0.5 and 2 is returned.
+                return (result, downScale > 0 ? 1 / downScale : 1);
             }
             finally
             {

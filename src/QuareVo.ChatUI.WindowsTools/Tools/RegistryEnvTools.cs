@@ -112,8 +112,8 @@ public sealed class RegistryEnvTools(ILogger<RegistryEnvTools> logger)
         try
         {
             var vars = Environment.GetEnvironmentVariables(ParseScope(scope));
-            var dict = vars.Keys.Cast<object>().ToDictionary(k => k.ToString()!, k => vars[k]?.ToString() ?? "");
-            return Task.FromResult(JsonSerializer.Serialize(new { ok = true, scope, variables = dict }));
+            var variables = vars.Keys.Cast<object>().ToDictionary(k => k.ToString()!, k => vars[k]?.ToString() ?? "");
+            return Task.FromResult(JsonSerializer.Serialize(new { ok = true, scope, variables }));
         }
         catch (Exception ex) { return Task.FromResult(Fail("list environment variables", ex)); }
     }

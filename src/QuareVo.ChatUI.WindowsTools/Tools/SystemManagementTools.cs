@@ -143,8 +143,8 @@ public sealed class SystemManagementTools(ILogger<SystemManagementTools> logger)
     }
 
     private static bool IsAccessDenied(Exception ex)
-        => ex is System.ComponentModel.Win32Exception w && w.NativeErrorCode == 5   // Win32 ERROR_ACCESS_DENIED
-           || ex.InnerException is System.ComponentModel.Win32Exception w2 && w2.NativeErrorCode == 5;
+        => ex is System.ComponentModel.Win32Exception win32 && win32.NativeErrorCode == 5   // Win32 ERROR_ACCESS_DENIED
+           || ex.InnerException is System.ComponentModel.Win32Exception innerWin32 && innerWin32.NativeErrorCode == 5;
 
     private string Fail(string what, Exception ex)
     {
