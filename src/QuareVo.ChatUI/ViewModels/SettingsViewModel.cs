@@ -166,7 +166,7 @@ public sealed partial class SettingsViewModel : ObservableObject
     /// <summary>The available colour themes.</summary>
     public IReadOnlyList<AppTheme> Themes { get; } = Enum.GetValues<AppTheme>();
 
-    /// <summary>The whole-application text sizes (#222).</summary>
+    /// <summary>The whole-application text sizes.</summary>
     public IReadOnlyList<UiTextSize> TextSizes { get; } = Enum.GetValues<UiTextSize>();
 
     /// <summary>Manages the connected MCP servers.</summary>
@@ -479,7 +479,7 @@ public sealed partial class SettingsViewModel : ObservableObject
     private void RecheckEspeak() => EspeakAvailable = _espeak.Configure();
 
     /// <summary>Closes Settings and hands the job to Jeeves, who already has the PowerShell tool — so the model drives
-    /// the install itself instead of reading instructions the user has to follow (#446). The installer's own
+    /// the install itself instead of reading instructions the user has to follow. The installer's own
     /// elevation prompt still appears, but that's the system asking for the one thing that can't be automated.</summary>
     [RelayCommand]
     private void LetJeevesInstallEspeak()
