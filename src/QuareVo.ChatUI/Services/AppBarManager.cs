@@ -145,7 +145,7 @@ public sealed class AppBarManager
     private IntPtr WndProc(IntPtr hwnd, int msg, IntPtr wParam, IntPtr lParam, ref bool handled)
     {
         // Windows asks us to reposition when the taskbar or resolution changes.
-        if (_mode != DockMode.Off && msg == (long)_callbackMessage && wParam.ToInt32() == AbnPosChanged)
+        if (_mode != DockMode.Off && msg == _callbackMessage && wParam.ToInt32() == AbnPosChanged)
         {
             SetPosition();
             handled = true;

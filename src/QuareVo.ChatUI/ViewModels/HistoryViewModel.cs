@@ -38,8 +38,7 @@ public sealed partial class HistoryViewModel : ObservableObject
 
     public async Task LoadAsync()
     {
-        IReadOnlyList<ChatSession> sessions = await _store.ListAsync();
-        _all = sessions.Select(s => new HistorySessionViewModel(s)).ToList();
+        _all = (await _store.ListAsync()).Select(s => new HistorySessionViewModel(s)).ToList();
         ApplyFilter();
     }
 
